@@ -1,0 +1,8 @@
+namespace QDNet
+{
+    /// <summary>
+    /// delegate function to write logs
+    /// </summary>
+    /// <param name="LogString">string</param>
+    public delegate void D_LogWrite(string LogString);
+}

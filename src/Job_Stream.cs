@@ -1,0 +1,233 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+
+namespace QDNet
+{
+    /// <summary>
+    /// event arrival
+    /// </summary>
+    public delegate void D_DataArrival();
+    // ***********************************
+    // External class for Streams
+    // ***********************************
+    public class Job_Stream : Job, IPacketInterface
+    {
+        #region Events
+        public event D_DataArrival OnDataArrival;
+
+        #endregion
+
+        #region Queues
+        /// <summary>
+        /// inbound queue
+        /// </summary>
+        public Queue Q_In = new Queue();
+        /// <summary>
+        /// outbound queue
+        /// </summary>
+        public Queue Q_Out = new Queue();
+        #endregion
+
+        /// <summary>
+        /// defines whether init record was sent
+        /// </summary>
+        private bool InitSent = false;
+        /// <summary>
+        /// definies transmitting packetsize
+        /// </summary>
+        private int WritePacketSize = Configuration.MaxPacketSize;
+        /// <summary>
+        /// constructor defines:
+        /// Owner
+        /// </summary>
+        /// <param name="PB">parent peerbase</param>
+        /// <param name="pSenderAlias">sender</param>
+        /// <param name="pReceiverAlias">receiver</param>
+        public Job_Stream(QDNetPeerBase PB, string pSenderAlias, string pReceiverAlias)
+        {
+            // define peerbase
+            PeerBase = PB;
+            // test, if it is a sender
+            Sender = Configuration.MyAlias == pSenderAlias;
+            // define parameter
+            SenderAlias = pSenderAlias;
+            // define parameter
+            ReceiverAlias = pReceiverAlias;
+            // set job id
+            RequireJobID();
+        }
+        /// <summary>
+        /// write to stream
+        /// </summary>
+        /// <param name="Data">byte array</param>
+        public void Write(byte[] Data)
+        {
+
+            // calculate packet quantity
+            int PacketQuantity = Data.Length / Configuration.MaxPacketSize;
+            // test, if maxpacketsize defines exactly the byte array
+            bool tmp = Data.Length % Configuration.MaxPacketSize == 0;
+            // if packet is smaller than maxpacketsize
+            if (!tmp) PacketQuantity++;
+            // variable for offset from data
+            int Offset = 0;
+            // debug log
+            PeerBase.Log(LogType.AllData, "Job_Stream.Write: Datalen is at " + (object)Data.Length + " count is at " + (object)PacketQuantity);
+            // fill array loop
+            for (int i = 0; i < PacketQuantity; i++)
+            {
+                // test , if part is transmitted completely, length of last part
+                int LastLength = 0;
+                // test , if part is transmitted completely/ complete the expression
+                tmp = Offset + Configuration.MaxPacketSize > Data.Length;
+                // if part is not transmitted completely
+                if (!tmp)
+                {
+                    // variabe defines packet size
+                    LastLength = Configuration.MaxPacketSize;
+                }
+                else
+                {
+                    // variabe defines packet size as the rest length
+                    LastLength = Data.Length - Offset;
+                }
+                // variable for actual Byes
+                byte[] TmpActualBytes = new byte[LastLength];
+                //  copy block
+                Array.Copy(Data, Offset, TmpActualBytes, 0, LastLength);
+                //  add offset
+                Offset += LastLength;
+                // create packet
+                Packet TmpToSendPacket = new Packet();
+                //  set sending alias 
+                TmpToSendPacket.SourceAlias = Configuration.MyAlias;
+                // test, if it is the sender, to choose the receiving alias
+                tmp = !Sender;
+                // if it is the sender
+                if (!tmp) TmpToSendPacket.DestinationAlias = ReceiverAlias;
+                // otherwise send back to the sender
+                else TmpToSendPacket.DestinationAlias = SenderAlias;
+                // set actiontype of packet
+                TmpToSendPacket.ActionType = ActionType.StreamData;
+                // normal communication without file, FF TransmissionNumber carries full length
+                TmpToSendPacket.FullLength = 0;
+                // set transmission length
+                TmpToSendPacket.TransmissionLength = (uint)LastLength;
+                // counter of actual packet
+                TmpToSendPacket.TransmissionNumber = 0;
+                // copy ID from stream
+                TmpToSendPacket.JobID = JobID;
+                // copy byte array
+                TmpToSendPacket.DataBytes = TmpActualBytes;
+                // queue in
+                Q_Out.Enqueue(TmpToSendPacket);
+                PeerBase.Log(LogType.AllData, "Job_Stream.Write: QOUT bytes: " + (object)TmpToSendPacket.DataBytes.Length + " S:" + TmpToSendPacket.SourceAlias + " D:" + TmpToSendPacket.DestinationAlias);
+            }
+        }
+        /// <summary>
+        /// read from stream
+        /// </summary>
+        /// <param name="Size">packet size</param>
+        /// <returns>byte array</returns>
+        public byte[] Read(int Size)
+        {
+
+
+            return new byte[1];
+        }
+        /// <summary>
+        /// getpacket method for peerbase
+        /// </summary>
+        /// <param name="PB">parent parebase</param>
+        /// <returns>packet</returns>
+        public Packet GetPacket(QDNetPeerBase PB)
+        {
+            bool tmp = Garbage;
+            if (!Garbage)
+            {
+                // test , if it is the sender and a init record was not sent
+                tmp = !Sender || InitSent;
+                if (!tmp)
+                {
+                    // create packet
+                    Packet TmpPacket = new Packet();
+                    // set source alias
+                    TmpPacket.SourceAlias = SenderAlias;
+                    // set destination alias
+                    TmpPacket.DestinationAlias = ReceiverAlias;
+                    // set actiontype
+                    TmpPacket.ActionType = ActionType.StreamInit;
+                    // define transmissionlength
+                    TmpPacket.TransmissionLength = 0;
+                    // fulllength defines receivers buffer
+                    TmpPacket.FullLength = 0;
+                    // set dataarray
+                    TmpPacket.DataBytes = new byte[0];
+                    // copy job id
+                    TmpPacket.JobID = JobID;
+                    // drop init flag
+                    InitSent = true;
+                    // return packet
+                    return TmpPacket;
+                }
+                else
+                {
+                    // read packet from queue
+                    Packet TmpPacket = (Packet)Q_Out.Dequeue();
+                    // set job id
+                    TmpPacket.JobID = JobID;
+                    // test, if it is a packet
+                    tmp = TmpPacket == null;
+                    // if it is a packet
+                    if (!tmp)
+                    {
+                        // debug log
+                        PeerBase.Log(LogType.AllData, "Job_Stream.GetPacket: PeerBase reads Packet");
+                    }
+                    // return packet
+                    return TmpPacket;
+                }
+            }
+            return null;
+        }
+        /// <summary>
+        /// putpacket method for peerbase
+        /// </summary>
+        /// <param name="PB">parent peerbase</param>
+        /// <param name="P">packet</param>
+        public void PutPacket(QDNetPeerBase PB, Packet P)
+        {
+            // test, if job path is garbage
+            bool tmp = Garbage;
+            // if job path is not garbage
+            if (!tmp)
+            {
+                // test, if command is a init, and shoud not be mine
+                tmp = P.ActionType != ActionType.StreamInit || Sender;
+                // received StreamInit as receiver
+                if (!tmp)
+                {
+                    // debug log
+                    PeerBase.Log(LogType.AllData, "Job_Stream.PutPacket:received init pkg");
+                }
+                // test, if command is a normal transmission
+                tmp = P.ActionType != ActionType.StreamData;
+                // if command is a normal transmission
+                if (!tmp)
+                {
+                    // queue in
+                    Q_In.Enqueue(P.DataBytes);
+                    // debug log
+                    PeerBase.Log(LogType.AllData, "Job_Stream.PutPacket: Q_IN bytes: " + (object)P.DataBytes.Length);
+                    // test, if event is defined
+                    if (OnDataArrival != null)
+                        // fire data arrival event
+                        OnDataArrival();
+                    
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Runtime.Serialization;
+
+namespace QDNet
+{
+	internal sealed class SimpleDeserializationBinder : SerializationBinder 
+	{
+		public override Type BindToType (string assemblerName, string typeName) 
+		{
+			System.Reflection.Assembly Asm = (System.Reflection.Assembly) RuntimeConfig.ASM[typeName];
+			return Asm.GetType(typeName);
+		}
+	}
+}
