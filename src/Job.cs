@@ -5,7 +5,44 @@ using System.Runtime.Serialization.Formatters.Binary;
 
 namespace QDNet
 {
-	public delegate void D_RPCCallback(Job_RemoteProcedureCall Sender, object ReturnObject);
+	/// <summary>
+	/// Base of every job: a unit of work that travels as packets between peers.
+	/// </summary>
+	public class Job
+	{
+		public QDNetPeerBase PeerBase;
+		public string SenderAlias;
+		public string ReceiverAlias;
+		public bool Sender;
+		public UInt64 JobID = 0;
+		public bool Garbage = false;
+		public DateTime AliveSince = DateTime.Now;
+		/// <summary>
+		/// raised when the job is cancelled
+		/// </summary>
+		public event D_CancelJob OnCancel;
+
+		/// <summary>
+		/// gets a job id from the peerbase; the job is active once it is known
+		/// </summary>
+		protected void RequireJobID()
+		{
+			PeerBase.RequireJobID(new D_JobID(JobIDReceived));
+		}
+		private void JobIDReceived(UInt64 ID)
+		{
+			JobID = ID;
+			lock(PeerBase.ActiveJobs) PeerBase.ActiveJobs[ID] = this;
+		}
+		/// <summary>
+		/// marks the job as garbage and reports the cause
+		/// </summary>
+		internal void Cancel(CancelCause CC)
+		{
+			Garbage = true;
+			if(OnCancel != null) OnCancel(this, CC);
+		}
+	}
 
 	public class Job_RemoteProcedureCall : Job, IPacketInterface
 	{

@@ -237,6 +237,7 @@ namespace QDNet
                 ConnectionClosed(this);
                 Fail = true; // fail safe for terminated aggregators
             }
+            if (Fail == false && ReadHeaderLength == 0) { ConnectionClosed(this); Fail = true; } // closed by the other side
 
             if (Fail == false)
             {
@@ -315,6 +316,7 @@ namespace QDNet
                 ConnectionClosed(this);
                 Fail = true; // fail safe for terminated aggregators
             }
+            if (Fail == false && ReadDataLength == 0) { ConnectionClosed(this); Fail = true; } // closed by the other side
 
             if (Fail == false)
             {

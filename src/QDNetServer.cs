@@ -257,6 +257,27 @@ namespace QDNet
                 ActiveJobs.Remove(Key);
         }
 
+        private UInt64 LastJobID = 0;
+
+        /// <summary>
+        /// Hands out the next job id; the server hands out all job ids.
+        /// </summary>
+        internal UInt64 NextJobID()
+        {
+            return System.Threading.Interlocked.Increment(ref LastJobID);
+        }
+
+        internal override void RequireJobID(D_JobID Callback)
+        {
+            Callback(NextJobID());
+        }
+
+        public override void CancelJob(UInt64 JobID, string Alias, CancelCause CC)
+        {
+            QDNetPeer Peer = (QDNetPeer)AliasPeer[Alias];
+            if (Peer != null) Peer.Out_Q.Enqueue(CancelJobPacket.CancelPacket(JobID, Alias, CC));
+        }
+
         public void KleenUpPeer(QDNetPeer Peer)
         {
             Log(03, "QDNetServer.KleenUpPeer: close connection");

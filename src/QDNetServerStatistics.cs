@@ -1,0 +1,9 @@
+namespace QDNet
+{
+    /// <summary>
+    /// Statistics of a QDNetServer.
+    /// </summary>
+    public class QDNetServerStatistics
+    {
+    }
+}
