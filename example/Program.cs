@@ -6,6 +6,18 @@ using QDNet;
 namespace QDNetExample
 {
     /// <summary>
+    /// RPC class of the example: returns its input text upper-cased.
+    /// </summary>
+    public class TextService : QDNetRPCClass
+    {
+        public void ToUpper()
+        {
+            ReturnObject = ((string)InputObject).ToUpper();
+            Terminate();
+        }
+    }
+
+    /// <summary>
     /// Console host of the QDNet library: starts a server, or a client that
     /// reads commands from standard input, one a line.
     /// </summary>
@@ -27,7 +39,7 @@ namespace QDNetExample
         {
             Configuration.MyAlias = Configuration.MyServer;
             QDNetServer Server = new QDNetServer(int.Parse(args[1]));
-            Server.LogOutputs += Console.WriteLine;
+            Attach(Server);
             Server.Start();
             Console.WriteLine("server started on port " + Configuration.ServerPort);
             Thread.Sleep(Timeout.Infinite);
@@ -38,7 +50,7 @@ namespace QDNetExample
         {
             Configuration.MyAlias = args[1];
             Client = new QDNetClient(args[2], int.Parse(args[3]));
-            Client.LogOutputs += Console.WriteLine;
+            Attach(Client);
             Client.Connected += delegate { Console.WriteLine("connected as " + Configuration.MyAlias); };
             Client.ConnectionClosed += delegate { Console.WriteLine("connection closed"); };
             Client.Start();
@@ -46,13 +58,59 @@ namespace QDNetExample
             string Line;
             while ((Line = Console.ReadLine()) != null)
             {
-                string[] Words = Line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
-                if (Words.Length == 3 && Words[0] == "text")
+                string Command = Line.Split(' ')[0];
+                string[] Words = Line.Split(' ', Command == "rpc" ? 5 : Command == "file" ? 4 : 3);
+                if (Words.Length == 3 && Command == "text")
                     SendText(Words[1], Words[2]);
-                else if (Words.Length > 0)
+                else if (Words.Length == 5 && Command == "rpc")
+                    CallRPC(Words[1], Words[2], Words[3], Words[4]);
+                else if (Words.Length == 4 && Command == "file")
+                    SendFile(Words[1], Words[2], Words[3]);
+                else if (Line.Length > 0)
                     Console.WriteLine("unknown command: " + Line);
             }
             return 0;
+        }
+
+        /// <summary>
+        /// Attaches the log output and the job events, and registers the RPC class.
+        /// </summary>
+        static void Attach(QDNetPeerBase PeerBase)
+        {
+            PeerBase.LogOutputs += Console.WriteLine;
+            PeerBase.addAssembly(typeof(Program).Assembly);
+            PeerBase.ActivationListeners.Add(new ActivationListener(typeof(TextService),
+                (RPCClass, Method) => Console.WriteLine("activated " + RPCClass.GetType().Name + "." + Method.Name)));
+            PeerBase.OnCreateJob += JobCreated;
+        }
+
+        /// <summary>
+        /// An incoming job: attaches to its events.
+        /// </summary>
+        static void JobCreated(Job CreatedJob)
+        {
+            if (CreatedJob is Job_FileTransmission File)
+                File.FileTransmissionCompleted += (Sender, FileName) => Console.WriteLine("file received " + FileName + " from " + Sender);
+        }
+
+        static void Cancelled(Job CancelledJob, CancelCause Cause)
+        {
+            Console.WriteLine("job cancelled: " + Cause);
+        }
+
+        static void CallRPC(string Alias, string Class, string Method, string Text)
+        {
+            Job_RemoteProcedureCall Call = new Job_RemoteProcedureCall(Client, true, Configuration.MyAlias, Alias, Class, Method, Text);
+            Call.RPCCallback += (Sender, Data) => Console.WriteLine(Data is QDNetRPCError Error ? "rpc error: " + Error.ErrorDesc : "rpc returned: " + Data);
+            Call.OnCancel += Cancelled;
+        }
+
+        static void SendFile(string Alias, string LocalFile, string RemoteFile)
+        {
+            Job_FileTransmission File = new Job_FileTransmission(Client, true, Alias, LocalFile, RemoteFile);
+            File.OnProgress += (Sender, Source, Destination, FullLength, Progress) => Console.WriteLine("file progress " + Progress + "/" + FullLength);
+            File.FileTransmissionCompleted += (Receiver, FileName) => Console.WriteLine("file sent " + FileName + " to " + Receiver);
+            File.OnCancel += Cancelled;
         }
 
         static void SendText(string Alias, string Text)
