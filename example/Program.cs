@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using QDNet;
@@ -24,6 +25,10 @@ namespace QDNetExample
     class Program
     {
         static QDNetClient Client;
+        /// <summary>
+        /// one stream a peer, by the other side's alias
+        /// </summary>
+        static Dictionary<string, Job_Stream> Streams = new Dictionary<string, Job_Stream>();
 
         static int Main(string[] args)
         {
@@ -66,6 +71,8 @@ namespace QDNetExample
                     CallRPC(Words[1], Words[2], Words[3], Words[4]);
                 else if (Words.Length == 4 && Command == "file")
                     SendFile(Words[1], Words[2], Words[3]);
+                else if (Words.Length == 3 && Command == "stream")
+                    WriteStream(Words[1], Words[2]);
                 else if (Line.Length > 0)
                     Console.WriteLine("unknown command: " + Line);
             }
@@ -91,6 +98,14 @@ namespace QDNetExample
         {
             if (CreatedJob is Job_FileTransmission File)
                 File.FileTransmissionCompleted += (Sender, FileName) => Console.WriteLine("file received " + FileName + " from " + Sender);
+            if (CreatedJob is Job_Stream Stream)
+                OpenStream(CreatedJob.SenderAlias, Stream);
+        }
+
+        static void OpenStream(string Alias, Job_Stream Stream)
+        {
+            lock (Streams) Streams[Alias] = Stream;
+            Stream.OnDataArrival += () => Console.WriteLine("stream from " + Alias + ": " + Encoding.Default.GetString(Stream.Read(int.MaxValue)));
         }
 
         static void Cancelled(Job CancelledJob, CancelCause Cause)
@@ -103,6 +118,15 @@ namespace QDNetExample
             Job_RemoteProcedureCall Call = new Job_RemoteProcedureCall(Client, true, Configuration.MyAlias, Alias, Class, Method, Text);
             Call.RPCCallback += (Sender, Data) => Console.WriteLine(Data is QDNetRPCError Error ? "rpc error: " + Error.ErrorDesc : "rpc returned: " + Data);
             Call.OnCancel += Cancelled;
+        }
+
+        static void WriteStream(string Alias, string Text)
+        {
+            Job_Stream Stream;
+            lock (Streams)
+                if (!Streams.TryGetValue(Alias, out Stream))
+                    OpenStream(Alias, Stream = new Job_Stream(Client, Configuration.MyAlias, Alias));
+            Stream.Write(Encoding.Default.GetBytes(Text));
         }
 
         static void SendFile(string Alias, string LocalFile, string RemoteFile)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 
 
 namespace QDNet
@@ -39,6 +40,10 @@ namespace QDNet
         /// </summary>
         private int WritePacketSize = Configuration.MaxPacketSize;
         /// <summary>
+        /// bytes already read from the first part in Q_In
+        /// </summary>
+        private int ReadPosition = 0;
+        /// <summary>
         /// constructor defines:
         /// Owner
         /// </summary>
@@ -55,8 +60,8 @@ namespace QDNet
             SenderAlias = pSenderAlias;
             // define parameter
             ReceiverAlias = pReceiverAlias;
-            // set job id
-            RequireJobID();
+            // set job id, a receiver keeps the sender's
+            if (Sender) RequireJobID();
         }
         /// <summary>
         /// write to stream
@@ -133,9 +138,21 @@ namespace QDNet
         /// <returns>byte array</returns>
         public byte[] Read(int Size)
         {
-
-
-            return new byte[1];
+            MemoryStream Buffer = new MemoryStream();
+            // take arrived bytes in order, the rest of a part stays for the next read
+            while (Buffer.Length < Size && Q_In.Count > 0)
+            {
+                byte[] Part = (byte[])Q_In.Peek();
+                int Count = Math.Min(Size - (int)Buffer.Length, Part.Length - ReadPosition);
+                Buffer.Write(Part, ReadPosition, Count);
+                ReadPosition += Count;
+                if (ReadPosition == Part.Length)
+                {
+                    Q_In.Dequeue();
+                    ReadPosition = 0;
+                }
+            }
+            return Buffer.ToArray();
         }
         /// <summary>
         /// getpacket method for peerbase
@@ -175,14 +192,14 @@ namespace QDNet
                 else
                 {
                     // read packet from queue
-                    Packet TmpPacket = (Packet)Q_Out.Dequeue();
-                    // set job id
-                    TmpPacket.JobID = JobID;
+                    Packet TmpPacket = Q_Out.Count > 0 ? (Packet)Q_Out.Dequeue() : null;
                     // test, if it is a packet
                     tmp = TmpPacket == null;
                     // if it is a packet
                     if (!tmp)
                     {
+                        // set job id
+                        TmpPacket.JobID = JobID;
                         // debug log
                         PeerBase.Log(LogType.AllData, "Job_Stream.GetPacket: PeerBase reads Packet");
                     }
