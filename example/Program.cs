@@ -32,18 +32,25 @@ namespace QDNetExample
 
         static int Main(string[] args)
         {
+            if (args.Length == 2 && args[0] == "genkeys")
+            {
+                new QDNetServer(0, true, args[1]);
+                Console.WriteLine("keys written");
+                return 0;
+            }
             if (args.Length >= 2 && args[0] == "server")
                 return RunServer(args);
             if (args.Length >= 4 && args[0] == "client")
                 return RunClient(args);
-            Console.WriteLine("usage: server <port> | client <alias> <host> <port>");
+            Console.WriteLine("usage: genkeys <password> | server <port> [<mode>] | client <alias> <host> <port> [<mode> <pass phrase>]");
             return 1;
         }
 
         static int RunServer(string[] args)
         {
             Configuration.MyAlias = Configuration.MyServer;
-            QDNetServer Server = new QDNetServer(int.Parse(args[1]));
+            Configuration.ServerPort = int.Parse(args[1]);
+            QDNetServer Server = new QDNetServer(args.Length > 2 ? int.Parse(args[2]) : 0, false, "");
             Attach(Server);
             Server.Start();
             Console.WriteLine("server started on port " + Configuration.ServerPort);
@@ -54,6 +61,11 @@ namespace QDNetExample
         static int RunClient(string[] args)
         {
             Configuration.MyAlias = args[1];
+            if (args.Length >= 6)
+            {
+                Configuration.SecureMode = int.Parse(args[4]);
+                Configuration.PassPhrase = args[5];
+            }
             Client = new QDNetClient(args[2], int.Parse(args[3]));
             Attach(Client);
             Client.Connected += delegate { Console.WriteLine("connected as " + Configuration.MyAlias); };

@@ -265,9 +265,9 @@ namespace QDNet
                                 ConnectionClosed(this);
                             }
                         }
-                        else if (RD.Packet.TransmissionLength > Configuration.MaxPacketSize)
+                        else if (RD.Packet.TransmissionLength > Configuration.MaxPacketSize + Crypto.Rijndael.BlockSize / 8)
                         {
-                            // announced data length exceeds the packet size limit
+                            // announced data length exceeds the packet size limit and its AES padding
                             PeerBase.Log(3, "QDNetPeer.HeaderReceived: packet length " + RD.Packet.TransmissionLength + " exceeds maximum packet size");
                             ConnectionClosed(this);
                         }

@@ -56,13 +56,14 @@ namespace QDNet
         /// <param name="Password"></param>
         public QDNetServer(int SecureMode, bool GenSysKeys, string Password)
         {
+            Configuration.SecureMode = SecureMode;
             if (GenSysKeys == false)
             {
                 internalStart();
             }
             else
             {
-                ServerSecurity.Crypto.GenSystemKeys(Password);
+                new CryptoManager(this).GenSystemKeys(Password);
             }
         }
 
