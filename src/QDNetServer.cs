@@ -20,6 +20,7 @@ namespace QDNet
         public Hashtable PeerAlias = new Hashtable();
         public QDNetServerStatistics Statistics = new QDNetServerStatistics();
         public ServerSecurity ServerSecurity;
+        private Timer CheckTimer = new Timer(Configuration.TimeoutCheckInterval);
 
         /// <summary>
         /// Creates an instance of QDNetServer and
@@ -80,6 +81,18 @@ namespace QDNet
             Log(2, "QDNetServer.Start: Starting ServerSecurity");
             ServerSecurity = new ServerSecurity(this, Configuration.SecureMode);
             
+            CheckTimer.Elapsed += new ElapsedEventHandler(CheckTimer_Elapsed);
+            CheckTimer.Start();
+        }
+
+        /// <summary>
+        /// Asks each authenticated peer whether it is alive.
+        /// </summary>
+        private void CheckTimer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            foreach (QDNetPeer Peer in Peers.ToArray())
+                if (Peer.Authenticated)
+                    Peer.Out_Q.Enqueue(AlivePacket.AliveQuestion(Peer.Alias));
         }
 
         private void StartAcceptor()
