@@ -42,7 +42,7 @@ namespace QDNetExample
                 return RunServer(args);
             if (args.Length >= 4 && args[0] == "client")
                 return RunClient(args);
-            Console.WriteLine("usage: genkeys <password> | server <port> [<mode>] | client <alias> <host> <port> [<mode> <pass phrase>]");
+            Console.WriteLine("usage: genkeys <password> | server <port> [<mode> [<version>]] | client <alias> <host> <port> [<mode> <pass phrase>]");
             return 1;
         }
 
@@ -51,6 +51,11 @@ namespace QDNetExample
             Configuration.MyAlias = Configuration.MyServer;
             Configuration.ServerPort = int.Parse(args[1]);
             QDNetServer Server = new QDNetServer(args.Length > 2 ? int.Parse(args[2]) : 0, false, "");
+            if (args.Length > 3)
+            {
+                Configuration.AutoUpdate = true;
+                Configuration.Version = args[3];
+            }
             Attach(Server);
             Server.Start();
             Console.WriteLine("server started on port " + Configuration.ServerPort);

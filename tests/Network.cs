@@ -84,7 +84,12 @@ namespace QDNet.Tests
 
         public Node Start(string WorkDir, params string[] Args)
         {
-            Node N = new Node(WorkDir, ExampleDll, Args);
+            return Start(WorkDir, ExampleDll, Args);
+        }
+
+        public Node Start(string WorkDir, string Dll, string[] Args)
+        {
+            Node N = new Node(WorkDir, Dll, Args);
             lock (Nodes) Nodes.Add(N);
             return N;
         }
