@@ -79,8 +79,12 @@ namespace QDNet
                 PB.Out_Q.Enqueue(AlivePacket.AliveAnswer());
             else if (P.ActionType == ActionType.HereYourJobID)
             {
-                D_JobID Callback = (D_JobID)JobIDRequests[P.JobID];
-                JobIDRequests.Remove(P.JobID);
+                D_JobID Callback;
+                lock (JobIDRequests)
+                {
+                    Callback = (D_JobID)JobIDRequests[P.JobID];
+                    JobIDRequests.Remove(P.JobID);
+                }
                 if (Callback != null) Callback(BitConverter.ToUInt64(P.DataBytes, 0));
             }
             else if (P.ActionType == ActionType.CancelJob)
@@ -140,8 +144,12 @@ namespace QDNet
         /// </summary>
         internal override void RequireJobID(D_JobID Callback)
         {
-            UInt64 Key = (UInt64)RequestKeys.NextInt64() | 0x8000000000000000UL;
-            JobIDRequests[Key] = Callback;
+            UInt64 Key;
+            lock (JobIDRequests)
+            {
+                Key = (UInt64)RequestKeys.NextInt64() | 0x8000000000000000UL;
+                JobIDRequests[Key] = Callback;
+            }
             Packet P = new Packet();
             P.SourceAlias = Configuration.MyAlias;
             P.DestinationAlias = Configuration.MyServer;

@@ -20,7 +20,7 @@ namespace QDNet
         public Hashtable PeerAlias = new Hashtable();
         public QDNetServerStatistics Statistics = new QDNetServerStatistics();
         public ServerSecurity ServerSecurity;
-        private Timer CheckTimer = new Timer(Configuration.TimeoutCheckInterval);
+        private Timer CheckTimer;
 
         /// <summary>
         /// Creates an instance of QDNetServer and
@@ -81,6 +81,7 @@ namespace QDNet
             Log(2, "QDNetServer.Start: Starting ServerSecurity");
             ServerSecurity = new ServerSecurity(this, Configuration.SecureMode);
             
+            CheckTimer = new Timer(Configuration.TimeoutCheckInterval);
             CheckTimer.Elapsed += new ElapsedEventHandler(CheckTimer_Elapsed);
             CheckTimer.Start();
         }
