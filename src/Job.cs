@@ -35,10 +35,11 @@ namespace QDNet
 			lock(PeerBase.ActiveJobs) PeerBase.ActiveJobs[ID] = this;
 		}
 		/// <summary>
-		/// marks the job as garbage and reports the cause
+		/// marks the job as garbage and reports the cause, once
 		/// </summary>
 		internal void Cancel(CancelCause CC)
 		{
+			if(Garbage) return;
 			Garbage = true;
 			if(OnCancel != null) OnCancel(this, CC);
 		}

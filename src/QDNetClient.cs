@@ -91,7 +91,7 @@ namespace QDNet
             {
                 Job J = (Job)ActiveJobs[P.JobID];
                 Log(3, "QDNetClient.PacketArrival: job " + P.JobID + " cancelled");
-                if (J != null && !J.Garbage) J.Cancel((CancelCause)BitConverter.ToInt32(P.DataBytes, 0));
+                if (J != null) J.Cancel((CancelCause)BitConverter.ToInt32(P.DataBytes, 0));
             }
             else if (P.ActionType == ActionType.TextMessage)
                 Log(3, "QDNetClient.PacketArrival: TextMessage <" + System.Text.Encoding.Default.GetString(P.DataBytes) + ">");
