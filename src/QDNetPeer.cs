@@ -38,7 +38,7 @@ namespace QDNet
         public event D_ConnectionClosed ConnectionClosed;
         public string Alias = "";
         public DateTime OnlineSince = new DateTime();
-        public Queue Out_Q = new Queue();
+        public Queue Out_Q = Queue.Synchronized(new Queue());
         public bool Authenticated = false;
         public DateTime LastGoodWrite = DateTime.Now;
         public int CountPacketWriteErrors = 0;
@@ -54,6 +54,7 @@ namespace QDNet
             DataStream = Connection.GetStream();
             OutQTimer = new System.Timers.Timer(50);
             OutQTimer.Elapsed += new ElapsedEventHandler(OutQTimer_Elapsed);
+            ConnectionClosed += delegate { OutQTimer.Dispose(); }; // a closed peer sends no more
         }
 
         private void DecryptPacket(Packet P)
@@ -87,6 +88,7 @@ namespace QDNet
 
         private void OutQTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
+            lock (SendLock) // the timer's ticks and the write callbacks take turns: one write at a time
             if (Sending == false)
             {
                 CollectGarbage();
@@ -110,7 +112,7 @@ namespace QDNet
                             new AsyncCallback(PacketSentCallBack),
                             DataStream);
                     }
-                    catch (System.IO.IOException)
+                    catch (Exception E) when (E is System.IO.IOException || E is ObjectDisposedException)
                     {
                         ConnectionClosed(this);
                         // this peer takes a dirt nap now
@@ -123,6 +125,7 @@ namespace QDNet
 
 
         private bool Sending = false;
+        private object SendLock = new object();
 
         private void PacketSentCallBack(IAsyncResult result)
         {
@@ -131,12 +134,13 @@ namespace QDNet
             {
                 (result.AsyncState as Stream).EndWrite(result);
             }
-            catch (System.IO.IOException E)
+            catch (Exception E) when (E is System.IO.IOException || E is ObjectDisposedException)
             {
                 ConnectionClosed(this);
                 Fail = true; // fail safe for terminated aggregators
             }
 
+            lock (SendLock)
             if (Fail == false)
             {
                 CollectGarbage();
@@ -161,7 +165,7 @@ namespace QDNet
                            DataStream); // another go, oh mercy (another round)
                     }
 
-                    catch (System.IO.IOException E)
+                    catch (Exception E) when (E is System.IO.IOException || E is ObjectDisposedException)
                     {
                         ConnectionClosed(this);
                         // this peer takes a dirt nap now
@@ -232,7 +236,7 @@ namespace QDNet
             {
                 ReadHeaderLength = (result.AsyncState as AnyncReadData).NetworkStream.EndRead(result);
             }
-            catch (System.IO.IOException E)
+            catch (Exception E) when (E is System.IO.IOException || E is ObjectDisposedException)
             {
                 ConnectionClosed(this);
                 Fail = true; // fail safe for terminated aggregators
@@ -294,7 +298,7 @@ namespace QDNet
                     {
                         DataStream.BeginRead(RD.HeaderBuffer, RD.HeaderPosition, Configuration.HeaderLenght - RD.HeaderPosition, new AsyncCallback(HeaderReceivedCallBack), RD);
                     }
-                    catch (System.IO.IOException E)
+                    catch (Exception E) when (E is System.IO.IOException || E is ObjectDisposedException)
                     {
                         ConnectionClosed(this);
                     }
@@ -311,7 +315,7 @@ namespace QDNet
             {
                 ReadDataLength = (result.AsyncState as AnyncReadData).NetworkStream.EndRead(result);
             }
-            catch (System.IO.IOException E)
+            catch (Exception E) when (E is System.IO.IOException || E is ObjectDisposedException)
             {
                 ConnectionClosed(this);
                 Fail = true; // fail safe for terminated aggregators

@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace QDNet.Tests
@@ -23,6 +24,24 @@ namespace QDNet.Tests
 
             N.Client("alice");
             Assert.True(Server.WaitFor("alias alice registered", 30, 2), Server.Output());
+        }
+
+        [Fact]
+        public void ServerEndingMidTransferLeavesTheClientRunning()
+        {
+            using Network N = new Network();
+            Node Server = N.Server();
+            Node Alice = N.Client("alice");
+            Node Bob = N.Client("bob");
+            File.WriteAllBytes(Path.Combine(N.Dir, "out.bin"), new byte[1000 * Configuration.MaxPacketSize]);
+
+            Alice.Send("file bob out.bin in.bin");
+            Assert.True(Bob.WaitFor("getting filepart"), Bob.Output());
+            Server.Kill();
+            Assert.True(Alice.WaitFor("connection closed"), Alice.Output());
+            System.Threading.Thread.Sleep(1000);
+            Assert.False(Alice.Process.HasExited, Alice.Output());
+            Assert.False(Bob.Process.HasExited, Bob.Output());
         }
     }
 }
