@@ -256,12 +256,16 @@ namespace QDNet
                         {
                             // map to temporary file, to delete previous file
                             FileInfo TmpFile = new FileInfo(LFileName);
+                            // the file stays inside the working folder
+                            if (!TmpFile.FullName.StartsWith(Path.GetFullPath("./"))) throw new UnauthorizedAccessException(LFileName);
                             // test, if tmp file exists
                             tmp = !TmpFile.Exists;
                             // if tmp file exists
                             if (!tmp)
                                 // delete file
                                 TmpFile.Delete();
+                            // create the file, so that a file that cannot be written cancels the job here
+                            TmpFile.Create().Close();
                         }
                         catch
                         {

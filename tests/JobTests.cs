@@ -57,5 +57,23 @@ namespace QDNet.Tests
             Assert.True(Alice.WaitFor("job cancelled: DestinationUnreachable"), Alice.Output());
             Assert.False(File.Exists(Path.Combine(N.Dir, "in.bin")));
         }
+
+        [Fact]
+        public void FileOutsideTheFolderOrUnwritableIsCancelledByTheReceiver()
+        {
+            using Network N = new Network();
+            N.Server();
+            Node Alice = N.Client("alice");
+            Node Bob = N.Client("bob");
+            File.WriteAllBytes(Path.Combine(N.Dir, "out.bin"), new byte[] { 1, 2, 3 });
+            string Outside = N.Dir + ".bin";
+
+            Alice.Send("file bob out.bin ../" + Path.GetFileName(Outside));
+            Alice.Send("file bob out.bin missing/in.bin");
+            Assert.True(Alice.WaitFor("QDNetClient.PacketArrival: job ", 30, 2), Alice.Output());
+            Alice.Send("text bob still there");
+            Assert.True(Bob.WaitFor("TextMessage <still there>"), Bob.Output());
+            Assert.False(File.Exists(Outside));
+        }
     }
 }
