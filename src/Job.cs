@@ -195,6 +195,7 @@ namespace QDNet
 						if(FilePos == P.FullLength)
 						{
 							BinaryFormatter BF = new BinaryFormatter();
+							BF.Binder = new SimpleDeserializationBinder();
 							MemoryStream StrWork = new MemoryStream(SOutputObject);
 
 							OuputObject = BF.Deserialize(StrWork);
@@ -232,6 +233,7 @@ namespace QDNet
 							{
 								FilePos = 0;
 								BinaryFormatter BF = new BinaryFormatter();
+								BF.Binder = new SimpleDeserializationBinder();
 								MemoryStream StrWork = new MemoryStream(SInputObject);
 
 								InputObject = BF.Deserialize(StrWork);

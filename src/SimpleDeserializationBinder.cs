@@ -9,7 +9,8 @@ namespace QDNet
 		public override Type BindToType (string assemblerName, string typeName) 
 		{
 			System.Reflection.Assembly Asm = (System.Reflection.Assembly) RuntimeConfig.ASM[typeName];
-			return Asm.GetType(typeName);
+			if (Asm == null) Asm = typeof(object).Assembly; // the runtime's own types
+			return Asm.GetType(typeName, true); // a type of no registered assembly is refused
 		}
 	}
 }
