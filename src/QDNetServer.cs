@@ -76,10 +76,10 @@ namespace QDNet
             // add the server itself to the asm list, so we can easily use local dlls for remoting...
             addAssembly(Assembly.GetAssembly(this.GetType()));
 
-            StartAcceptor();
-
             Log(2, "QDNetServer.Start: Starting ServerSecurity");
             ServerSecurity = new ServerSecurity(this, Configuration.SecureMode);
+
+            StartAcceptor();
             
             CheckTimer = new Timer(Configuration.TimeoutCheckInterval);
             CheckTimer.Elapsed += new ElapsedEventHandler(CheckTimer_Elapsed);
@@ -137,6 +137,7 @@ namespace QDNet
                 " Action="+P.ActionType+" Job="+P.JobID);
             if (PB.Authenticated)
             {
+                P.SourceAlias = PB.Alias; // the sender is the peer the packet came from
                 if (P.DestinationAlias != Configuration.MyAlias)
                 {
                     if (AliasPeer[P.DestinationAlias] == null)
@@ -251,7 +252,9 @@ namespace QDNet
                         Packet P = J.GetPacket(this);
                         if (P != null)
                         {
-                            (AliasPeer[P.DestinationAlias] as QDNetPeer).Out_Q.Enqueue(P);
+                            QDNetPeer DstPeer = AliasPeer[P.DestinationAlias] as QDNetPeer;
+                            if (DstPeer != null) DstPeer.Out_Q.Enqueue(P);
+                            else ((Job)DE.Value).Cancel(CancelCause.DestinationUnreachable);
                         }
                     }
                 }
@@ -301,8 +304,8 @@ namespace QDNet
                 string Alias = PeerAlias[Peer].ToString();
                 PeerAlias.Remove(Peer);
                 AliasPeer.Remove(Alias);
-                Peers.Remove(Peer);
             }
+            Peers.Remove(Peer);
             Peer.Connection.Close(); // bye bye
         }
     }
