@@ -105,7 +105,7 @@ namespace QDNet
 
 		public bool HashEquals(byte[] Hash1, byte[] Hash2)
 		{
-			return Encoding.Default.GetString(Hash1) == Encoding.Default.GetString(Hash2);
+			return Hash1 != null && Hash2 != null && CryptographicOperations.FixedTimeEquals(Hash1, Hash2);
 		}
 		public byte[] RSA_Decrypt(byte[] Cipher)
 		{

@@ -82,13 +82,14 @@ namespace QDNet
 								}
 								else
 								{
-									MyServer.Log(3, string.Format("ServerSecurity.AuthenticatePeer: alias {0} registered on {1} at {2} used wrong RSA auth", Peer.Alias, Peer.Connection.Client.RemoteEndPoint.ToString(), Peer.OnlineSince.ToString()));
+									MyServer.Log(3, string.Format("ServerSecurity.AuthenticatePeer: alias {0} registered on {1} at {2} used wrong RSA auth", AuthPacket.SourceAlias, Peer.Connection.Client.RemoteEndPoint.ToString(), DateTime.Now.ToString()));
 									MyServer.KleenUpPeer(Peer);
 									return AuthenticationResults.InvalidHashValue;
 								}
 							}
 							if(SecMode == SecureMode.SystemAuthEntrypted)
 							{
+								if (AuthPacket.FullLength > AuthPacket.TransmissionLength) AuthPacket.FullLength = 0; // no hash: refused below
 								byte[] SHAHash		= new byte[AuthPacket.FullLength];
 								byte[] PublicKey	= new byte[AuthPacket.TransmissionLength - AuthPacket.FullLength];
 
@@ -113,6 +114,7 @@ namespace QDNet
 									
 									byte[] ServerPublicKey = Crypto.AESParams.GetIVandKey();
 									byte[] EncryptedPublicKey = ClientRSA.Encrypt(ServerPublicKey, false);
+									ClientRSA.Dispose();
 
 									Pk.DataBytes = EncryptedPublicKey;
 									Pk.TransmissionLength = (uint)EncryptedPublicKey.Length;
@@ -123,7 +125,7 @@ namespace QDNet
 								}
 								else
 								{
-									MyServer.Log(3, string.Format("ServerSecurity.AuthenticatePeer: alias {0} registered on {1} at {2} used wrong RSA auth", Peer.Alias, Peer.Connection.Client.RemoteEndPoint.ToString(), Peer.OnlineSince.ToString()));
+									MyServer.Log(3, string.Format("ServerSecurity.AuthenticatePeer: alias {0} registered on {1} at {2} used wrong RSA auth", AuthPacket.SourceAlias, Peer.Connection.Client.RemoteEndPoint.ToString(), DateTime.Now.ToString()));
 									MyServer.KleenUpPeer(Peer);
 									return AuthenticationResults.InvalidHashValue;
 								}
