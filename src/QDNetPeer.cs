@@ -112,7 +112,7 @@ namespace QDNet
                             new AsyncCallback(PacketSentCallBack),
                             DataStream);
                     }
-                    catch (Exception E) when (E is System.IO.IOException || E is ObjectDisposedException)
+                    catch (Exception E) when (IsConnectionClosed(E))
                     {
                         ConnectionClosed(this);
                         // this peer takes a dirt nap now
@@ -127,6 +127,14 @@ namespace QDNet
         private bool Sending = false;
         private object SendLock = new object();
 
+        /// <summary>
+        /// an exception of a read or write that means the connection is closed, by either side
+        /// </summary>
+        private static bool IsConnectionClosed(Exception E)
+        {
+            return E is System.IO.IOException || E is ObjectDisposedException;
+        }
+
         private void PacketSentCallBack(IAsyncResult result)
         {
             bool Fail = false;
@@ -134,7 +142,7 @@ namespace QDNet
             {
                 (result.AsyncState as Stream).EndWrite(result);
             }
-            catch (Exception E) when (E is System.IO.IOException || E is ObjectDisposedException)
+            catch (Exception E) when (IsConnectionClosed(E))
             {
                 ConnectionClosed(this);
                 Fail = true; // fail safe for terminated aggregators
@@ -165,7 +173,7 @@ namespace QDNet
                            DataStream); // another go, oh mercy (another round)
                     }
 
-                    catch (Exception E) when (E is System.IO.IOException || E is ObjectDisposedException)
+                    catch (Exception E) when (IsConnectionClosed(E))
                     {
                         ConnectionClosed(this);
                         // this peer takes a dirt nap now
@@ -236,7 +244,7 @@ namespace QDNet
             {
                 ReadHeaderLength = (result.AsyncState as AnyncReadData).NetworkStream.EndRead(result);
             }
-            catch (Exception E) when (E is System.IO.IOException || E is ObjectDisposedException)
+            catch (Exception E) when (IsConnectionClosed(E))
             {
                 ConnectionClosed(this);
                 Fail = true; // fail safe for terminated aggregators
@@ -298,7 +306,7 @@ namespace QDNet
                     {
                         DataStream.BeginRead(RD.HeaderBuffer, RD.HeaderPosition, Configuration.HeaderLenght - RD.HeaderPosition, new AsyncCallback(HeaderReceivedCallBack), RD);
                     }
-                    catch (Exception E) when (E is System.IO.IOException || E is ObjectDisposedException)
+                    catch (Exception E) when (IsConnectionClosed(E))
                     {
                         ConnectionClosed(this);
                     }
@@ -315,7 +323,7 @@ namespace QDNet
             {
                 ReadDataLength = (result.AsyncState as AnyncReadData).NetworkStream.EndRead(result);
             }
-            catch (Exception E) when (E is System.IO.IOException || E is ObjectDisposedException)
+            catch (Exception E) when (IsConnectionClosed(E))
             {
                 ConnectionClosed(this);
                 Fail = true; // fail safe for terminated aggregators
