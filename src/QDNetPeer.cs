@@ -7,7 +7,7 @@ using System.Timers;
 
 namespace QDNet
 {
-    internal class AnyncReadData
+    internal class AsyncReadData
     {
         public NetworkStream NetworkStream;
         public Packet Packet;
@@ -16,7 +16,7 @@ namespace QDNet
         public Int32 DataPosition = 0;
         public Int32 HeaderPosition = 0;
 
-        public AnyncReadData(NetworkStream NS, Packet P)
+        public AsyncReadData(NetworkStream NS, Packet P)
         {
             Packet = P;
             NetworkStream = NS;
@@ -223,7 +223,7 @@ namespace QDNet
             if (DataStream.CanRead)
             {
                 AsyncCallback Callback = new AsyncCallback(HeaderReceivedCallBack);
-                AnyncReadData D = new AnyncReadData(DataStream, new Packet());
+                AsyncReadData D = new AsyncReadData(DataStream, new Packet());
                 D.HeaderBuffer = new byte[Configuration.HeaderLenght];
                 try
                 {
@@ -242,7 +242,7 @@ namespace QDNet
             bool Fail = false;
             try
             {
-                ReadHeaderLength = (result.AsyncState as AnyncReadData).NetworkStream.EndRead(result);
+                ReadHeaderLength = (result.AsyncState as AsyncReadData).NetworkStream.EndRead(result);
             }
             catch (Exception E) when (IsConnectionClosed(E))
             {
@@ -253,8 +253,7 @@ namespace QDNet
 
             if (Fail == false)
             {
-                AnyncReadData RD = result.AsyncState as AnyncReadData;
-                int OldPosition = (result.AsyncState as AnyncReadData).HeaderPosition;
+                AsyncReadData RD = result.AsyncState as AsyncReadData;
                 RD.HeaderPosition += ReadHeaderLength;
                 if (RD.HeaderPosition == Configuration.HeaderLenght)
                 {
@@ -266,7 +265,7 @@ namespace QDNet
                             DecryptPacket(RD.Packet);
                             PacketArrival(RD.Packet, this);
                             // nothing to read use standard options
-                            AnyncReadData RD2 = new AnyncReadData(DataStream, new Packet());
+                            AsyncReadData RD2 = new AsyncReadData(DataStream, new Packet());
                             RD2.HeaderBuffer = new byte[Configuration.HeaderLenght];
                             try
                             {
@@ -286,7 +285,7 @@ namespace QDNet
                         else
                         {
                             // Here we have a packet with data
-                            AnyncReadData RD2 = new AnyncReadData(DataStream, PacketHelper.Copy(RD.Packet));
+                            AsyncReadData RD2 = new AsyncReadData(DataStream, PacketHelper.Copy(RD.Packet));
                             RD2.Packet.DataBytes = new byte[RD.Packet.TransmissionLength];
                             RD2.DataBuffer = new byte[RD.Packet.TransmissionLength];
                             try
@@ -321,7 +320,7 @@ namespace QDNet
 
             try
             {
-                ReadDataLength = (result.AsyncState as AnyncReadData).NetworkStream.EndRead(result);
+                ReadDataLength = (result.AsyncState as AsyncReadData).NetworkStream.EndRead(result);
             }
             catch (Exception E) when (IsConnectionClosed(E))
             {
@@ -332,9 +331,8 @@ namespace QDNet
 
             if (Fail == false)
             {
-                AnyncReadData RD = result.AsyncState as AnyncReadData;
-                int OldPosition = (result.AsyncState as AnyncReadData).DataPosition;
-                Array.Copy(RD.DataBuffer, 0, RD.Packet.DataBytes, OldPosition, ReadDataLength);
+                AsyncReadData RD = result.AsyncState as AsyncReadData;
+                Array.Copy(RD.DataBuffer, 0, RD.Packet.DataBytes, RD.DataPosition, ReadDataLength);
                 RD.DataPosition += ReadDataLength;
                 if (RD.DataPosition == RD.Packet.TransmissionLength)
                 {
@@ -343,7 +341,7 @@ namespace QDNet
                     // deliver it to job here.....
                     PacketArrival(RD.Packet, this);
                     // nothing to read use standard options
-                    AnyncReadData RD2 = new AnyncReadData(DataStream, new Packet());
+                    AsyncReadData RD2 = new AsyncReadData(DataStream, new Packet());
                     RD2.HeaderBuffer = new byte[Configuration.HeaderLenght];
                     try
                     {
