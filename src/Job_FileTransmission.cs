@@ -83,16 +83,12 @@ namespace QDNet
             ReceiverAlias = receiverAlias;
             // define local reference
             LFileName = LocalFileName;
-            // test, if it is sender
-            bool tmp = !Sender;
             // if it is sender
-            if (!tmp) ToSentFile = new FileInfo(LocalFileName);
+            if (Sender) ToSentFile = new FileInfo(LocalFileName);
             // define remote file reference
             RFileName = RemoteFileName;
-            // test, if it is sender
-            tmp = !Sender;
             // if it is sender
-            if (!tmp)
+            if (Sender)
             {
                 // get JobID from peerbase
                 RequireJobID();
@@ -105,20 +101,14 @@ namespace QDNet
         /// <returns>packet</returns>
         public Packet GetPacket(QDNetPeerBase PB)
         {
-            // test, if job is garbage
-            bool tmp = Garbage;
             // if job is not garbage
-            if (!tmp)
+            if (!Garbage)
             {
-                // test, if it is sender 
-                tmp = !Sender;
                 // if it is sender
-                if (!tmp)
+                if (Sender)
                 {
                     // test, if prepare send file was not sent yet
-                    tmp = RequestSent;
-                    // test, if prepare send file was not sent yet
-                    if (!tmp)
+                    if (!RequestSent)
                     {
                         // file prepare request should be sent
                         RequestSent = true;
@@ -161,10 +151,8 @@ namespace QDNet
                         uint ActTransmissSize = 0;
                         // last send, defines test on last receive, false is default
                         bool Last = false;
-                        // test, if (filepos and packetsize) is smaller than whole length
-                        tmp = FilePos + (uint)Configuration.MaxPacketSize < (uint)ToSentFile.Length;
                         // If last packet
-                        if (!tmp)
+                        if (FilePos + (uint)Configuration.MaxPacketSize >= (uint)ToSentFile.Length)
                         {
                             // define last size
                             ActTransmissSize = (uint)ToSentFile.Length - (uint)FilePos;
@@ -174,10 +162,8 @@ namespace QDNet
                         else
                             // define maximumpacket size
                             ActTransmissSize = (uint)Configuration.MaxPacketSize;
-                        // test , if file pos is zero
-                        tmp = FilePos != 0;
                         // file pos is zero
-                        if (!tmp)
+                        if (FilePos == 0)
                         {
                             // open filestream
                             FS = new FileStream(LFileName, FileMode.Open);
@@ -198,10 +184,8 @@ namespace QDNet
                         TmpPacket.DataBytes = TmpToSend;
                         // add transmissionlength to packet
                         TmpPacket.TransmissionLength = (uint)TmpToSend.Length;
-                        // test, if it is the last packet
-                        tmp = !Last;
                         // if it is the last packet
-                        if (!tmp)
+                        if (Last)
                         {
                             // close input
                             BR.Close();
@@ -230,20 +214,14 @@ namespace QDNet
         /// <param name="P">packet</param>
         public void PutPacket(QDNetPeerBase PB, Packet P)
         {
-            // test if job is garbage
-            bool tmp = Garbage;
             // if job is not garbage
-            if (!tmp)
+            if (!Garbage)
             {
-                // test, if job is not sender
-                tmp = Sender;
                 // if job is not sender
-                if (!tmp)
+                if (!Sender)
                 {
-                    // test, if command is a prepare to send
-                    tmp = P.ActionType != ActionType.PrepareSendFile;
                     // actiontype is command to prepare
-                    if (!tmp)
+                    if (P.ActionType == ActionType.PrepareSendFile)
                     {
                         // read file ask command
                         LFileName = Encoding.Default.GetString(P.DataBytes);
@@ -258,10 +236,8 @@ namespace QDNet
                             FileInfo TmpFile = new FileInfo(LFileName);
                             // the file stays inside the working folder
                             if (!TmpFile.FullName.StartsWith(Path.GetFullPath("./"))) throw new UnauthorizedAccessException(LFileName);
-                            // test, if tmp file exists
-                            tmp = !TmpFile.Exists;
                             // if tmp file exists
-                            if (!tmp)
+                            if (TmpFile.Exists)
                                 // delete file
                                 TmpFile.Delete();
                             // create the file, so that a file that cannot be written cancels the job here
@@ -279,10 +255,8 @@ namespace QDNet
                     {
                         // status log
                         PeerBase.Log(LogType.ApplicationPipe, "Job_FileTransmission: getting filepart");
-                        // test, if file pos is zero, open buffen tream, because it doestn open by default
-                        tmp = FilePos != 0;
                         // if file pos is zero
-                        if (!tmp)
+                        if (FilePos == 0)
                         {
                             // buffered filestream initialization
                             FS = new FileStream(LFileName, FileMode.Append);
@@ -297,10 +271,8 @@ namespace QDNet
                         if (OnProgress != null)
                             // fire progress event at the receiver
                             OnProgress(false, LFileName, RFileName, P.FullLength, (long)FilePos);
-                        // test, if it is the last say in transmission
-                        tmp = FilePos != P.FullLength;
                         // if it is the last say in transmission
-                        if (!tmp)
+                        if (FilePos == P.FullLength)
                         {
                             // close output
                             FS.Close();

@@ -72,23 +72,19 @@ namespace QDNet
 
             // calculate packet quantity
             int PacketQuantity = Data.Length / Configuration.MaxPacketSize;
-            // test, if maxpacketsize defines exactly the byte array
-            bool tmp = Data.Length % Configuration.MaxPacketSize == 0;
             // if packet is smaller than maxpacketsize
-            if (!tmp) PacketQuantity++;
+            if (Data.Length % Configuration.MaxPacketSize != 0) PacketQuantity++;
             // variable for offset from data
             int Offset = 0;
             // debug log
-            PeerBase.Log(LogType.AllData, "Job_Stream.Write: Datalen is at " + (object)Data.Length + " count is at " + (object)PacketQuantity);
+            PeerBase.Log(LogType.AllData, "Job_Stream.Write: Datalen is at " + Data.Length + " count is at " + PacketQuantity);
             // fill array loop
             for (int i = 0; i < PacketQuantity; i++)
             {
                 // test , if part is transmitted completely, length of last part
                 int LastLength = 0;
-                // test , if part is transmitted completely/ complete the expression
-                tmp = Offset + Configuration.MaxPacketSize > Data.Length;
                 // if part is not transmitted completely
-                if (!tmp)
+                if (Offset + Configuration.MaxPacketSize <= Data.Length)
                 {
                     // variabe defines packet size
                     LastLength = Configuration.MaxPacketSize;
@@ -108,10 +104,8 @@ namespace QDNet
                 Packet TmpToSendPacket = new Packet();
                 //  set sending alias 
                 TmpToSendPacket.SourceAlias = Configuration.MyAlias;
-                // test, if it is the sender, to choose the receiving alias
-                tmp = !Sender;
                 // if it is the sender
-                if (!tmp) TmpToSendPacket.DestinationAlias = ReceiverAlias;
+                if (Sender) TmpToSendPacket.DestinationAlias = ReceiverAlias;
                 // otherwise send back to the sender
                 else TmpToSendPacket.DestinationAlias = SenderAlias;
                 // set actiontype of packet
@@ -128,7 +122,7 @@ namespace QDNet
                 TmpToSendPacket.DataBytes = TmpActualBytes;
                 // queue in
                 Q_Out.Enqueue(TmpToSendPacket);
-                PeerBase.Log(LogType.AllData, "Job_Stream.Write: QOUT bytes: " + (object)TmpToSendPacket.DataBytes.Length + " S:" + TmpToSendPacket.SourceAlias + " D:" + TmpToSendPacket.DestinationAlias);
+                PeerBase.Log(LogType.AllData, "Job_Stream.Write: QOUT bytes: " + TmpToSendPacket.DataBytes.Length + " S:" + TmpToSendPacket.SourceAlias + " D:" + TmpToSendPacket.DestinationAlias);
             }
         }
         /// <summary>
@@ -161,12 +155,10 @@ namespace QDNet
         /// <returns>packet</returns>
         public Packet GetPacket(QDNetPeerBase PB)
         {
-            bool tmp = Garbage;
             if (!Garbage)
             {
-                // test , if it is the sender and a init record was not sent
-                tmp = !Sender || InitSent;
-                if (!tmp)
+                // if it is the sender and a init record was not sent
+                if (Sender && !InitSent)
                 {
                     // create packet
                     Packet TmpPacket = new Packet();
@@ -193,10 +185,8 @@ namespace QDNet
                 {
                     // read packet from queue
                     Packet TmpPacket = Q_Out.Count > 0 ? (Packet)Q_Out.Dequeue() : null;
-                    // test, if it is a packet
-                    tmp = TmpPacket == null;
                     // if it is a packet
-                    if (!tmp)
+                    if (TmpPacket != null)
                     {
                         // set job id
                         TmpPacket.JobID = JobID;
@@ -216,28 +206,22 @@ namespace QDNet
         /// <param name="P">packet</param>
         public void PutPacket(QDNetPeerBase PB, Packet P)
         {
-            // test, if job path is garbage
-            bool tmp = Garbage;
             // if job path is not garbage
-            if (!tmp)
+            if (!Garbage)
             {
-                // test, if command is a init, and shoud not be mine
-                tmp = P.ActionType != ActionType.StreamInit || Sender;
                 // received StreamInit as receiver
-                if (!tmp)
+                if (P.ActionType == ActionType.StreamInit && !Sender)
                 {
                     // debug log
                     PeerBase.Log(LogType.AllData, "Job_Stream.PutPacket:received init pkg");
                 }
-                // test, if command is a normal transmission
-                tmp = P.ActionType != ActionType.StreamData;
                 // if command is a normal transmission
-                if (!tmp)
+                if (P.ActionType == ActionType.StreamData)
                 {
                     // queue in
                     Q_In.Enqueue(P.DataBytes);
                     // debug log
-                    PeerBase.Log(LogType.AllData, "Job_Stream.PutPacket: Q_IN bytes: " + (object)P.DataBytes.Length);
+                    PeerBase.Log(LogType.AllData, "Job_Stream.PutPacket: Q_IN bytes: " + P.DataBytes.Length);
                     // test, if event is defined
                     if (OnDataArrival != null)
                         // fire data arrival event
