@@ -30,9 +30,9 @@ namespace QDNet
 		}
 		public byte[] EncryptBufferAES(byte[] InBuffer)
 		{
-			ICryptoTransform Encryptor0 = Rijndael.CreateEncryptor(this.Rijndael.Key, this.Rijndael.IV);
+			ICryptoTransform Encryptor = Rijndael.CreateEncryptor(this.Rijndael.Key, this.Rijndael.IV);
 			MemoryStream MemStream = new MemoryStream();
-			CryptoStream CryptoStream = new CryptoStream(MemStream, Encryptor0, CryptoStreamMode.Write);
+			CryptoStream CryptoStream = new CryptoStream(MemStream, Encryptor, CryptoStreamMode.Write);
 			CryptoStream.Write(InBuffer, 0, InBuffer.Length);
 			CryptoStream.FlushFinalBlock();
 			CryptoStream.Close();
@@ -42,9 +42,9 @@ namespace QDNet
 		}
 		public byte[] DecryptBufferAES(byte[] InBuffer)
 		{
-			ICryptoTransform Decryptor0 = Rijndael.CreateDecryptor(this.Rijndael.Key, this.Rijndael.IV);
+			ICryptoTransform Decryptor = Rijndael.CreateDecryptor(this.Rijndael.Key, this.Rijndael.IV);
 			MemoryStream MemStream = new MemoryStream();
-			CryptoStream CryptoStream = new CryptoStream(MemStream, Decryptor0, CryptoStreamMode.Write);
+			CryptoStream CryptoStream = new CryptoStream(MemStream, Decryptor, CryptoStreamMode.Write);
 			CryptoStream.Write(InBuffer, 0, InBuffer.Length);
 			CryptoStream.FlushFinalBlock();
 			CryptoStream.Close();

@@ -51,12 +51,12 @@ namespace QDNet
 		private string MethodName;
 		private object InputObject;
 		private byte[] SInputObject;
-		private object OuputObject;
+		private object OutputObject;
 		private byte[] SOutputObject;
 		private object InvObject;
 		
 		public event D_RPCCallback RPCCallback;
-		private int FilePos		= 0;
+		private int BufferPos		= 0;
 		private int Progress	= 0;
 
 		public Job_RemoteProcedureCall(QDNetPeerBase PB, bool pSender, string pSourceAlias, string pReceiverAlias, string pClass, string pMethod, object pInputObject)
@@ -115,16 +115,16 @@ namespace QDNet
 
 						uint ToRead = 0;
 						bool IsDone = false;
-						if(FilePos + Configuration.MaxPacketSize >= (uint)SInputObject.Length)
+						if(BufferPos + Configuration.MaxPacketSize >= (uint)SInputObject.Length)
 						{
-							ToRead = (uint)(SInputObject.Length - FilePos);
+							ToRead = (uint)(SInputObject.Length - BufferPos);
 							IsDone = true;
 						}
 						else ToRead = (uint)Configuration.MaxPacketSize;
 
 						byte[] Buffer = new byte[ToRead];
-						Array.Copy(SInputObject, FilePos, Buffer, 0, ToRead);
-						FilePos += (int)ToRead;
+						Array.Copy(SInputObject, BufferPos, Buffer, 0, ToRead);
+						BufferPos += (int)ToRead;
 
 						OutPacket.DataBytes = Buffer;
 						OutPacket.TransmissionLength = (uint)Buffer.Length;
@@ -133,7 +133,7 @@ namespace QDNet
 						{
 							this.PeerBase.Log(2, "Job_RPC: InputObject sent complete." + InputObject.GetType().Name);
 							Progress++;
-							FilePos = 0;
+							BufferPos = 0;
 						}
 						return OutPacket;
 					}
@@ -153,25 +153,25 @@ namespace QDNet
 
 						uint ToRead = 0;
 						bool IsDone = false;
-						if(FilePos + Configuration.MaxPacketSize >= (uint)SOutputObject.Length)
+						if(BufferPos + Configuration.MaxPacketSize >= (uint)SOutputObject.Length)
 						{
-							ToRead = (uint)(SOutputObject.Length - FilePos);
+							ToRead = (uint)(SOutputObject.Length - BufferPos);
 							IsDone = true;
 						}
 						else ToRead = (uint)Configuration.MaxPacketSize;
 
 						byte[] Buffer = new byte[ToRead];
-						Array.Copy(SOutputObject, FilePos, Buffer, 0, ToRead);
-						FilePos += (int)ToRead;
+						Array.Copy(SOutputObject, BufferPos, Buffer, 0, ToRead);
+						BufferPos += (int)ToRead;
 
 						OutPacket.DataBytes = Buffer;
 						OutPacket.TransmissionLength = (uint)Buffer.Length;
 
 						if(IsDone)
 						{
-							this.PeerBase.Log(2, "Job_RPC: OutputObject sent complete. Type=" + OuputObject.GetType().Name);
+							this.PeerBase.Log(2, "Job_RPC: OutputObject sent complete. Type=" + OutputObject.GetType().Name);
 							this.Garbage = true;
-							FilePos = 0;
+							BufferPos = 0;
 						}
 						return OutPacket;
 					}
@@ -188,21 +188,21 @@ namespace QDNet
 				{
 					if(Progress == 2)
 					{
-						if(FilePos == 0) SOutputObject = new byte[P.FullLength];
-						Array.Copy(P.DataBytes, 0, SOutputObject, FilePos, P.DataBytes.Length);
-						FilePos += P.DataBytes.Length;
+						if(BufferPos == 0) SOutputObject = new byte[P.FullLength];
+						Array.Copy(P.DataBytes, 0, SOutputObject, BufferPos, P.DataBytes.Length);
+						BufferPos += P.DataBytes.Length;
 
-						if(FilePos == P.FullLength)
+						if(BufferPos == P.FullLength)
 						{
 							BinaryFormatter BF = new BinaryFormatter();
 							BF.Binder = new SimpleDeserializationBinder();
 							MemoryStream StrWork = new MemoryStream(SOutputObject);
 
-							OuputObject = BF.Deserialize(StrWork);
+							OutputObject = BF.Deserialize(StrWork);
 
 							Garbage = true;
-							if(RPCCallback != null) RPCCallback(this, OuputObject);
-							this.PeerBase.Log(2, "Job_RPC: received OutputObject complete. Type=" + OuputObject.GetType().Name);	
+							if(RPCCallback != null) RPCCallback(this, OutputObject);
+							this.PeerBase.Log(2, "Job_RPC: received OutputObject complete. Type=" + OutputObject.GetType().Name);	
 						}
 					}
 				}
@@ -223,15 +223,15 @@ namespace QDNet
 					}
 					else if(Progress == 1)
 					{
-						if(FilePos == 0) SInputObject = new byte[P.FullLength];
-						Array.Copy(P.DataBytes, 0, SInputObject, FilePos, P.DataBytes.Length);
-						FilePos += P.DataBytes.Length;
+						if(BufferPos == 0) SInputObject = new byte[P.FullLength];
+						Array.Copy(P.DataBytes, 0, SInputObject, BufferPos, P.DataBytes.Length);
+						BufferPos += P.DataBytes.Length;
 
-						if(FilePos == P.FullLength)
+						if(BufferPos == P.FullLength)
 						{
 							try
 							{
-								FilePos = 0;
+								BufferPos = 0;
 								BinaryFormatter BF = new BinaryFormatter();
 								BF.Binder = new SimpleDeserializationBinder();
 								MemoryStream StrWork = new MemoryStream(SInputObject);
@@ -271,7 +271,7 @@ namespace QDNet
 								this.PeerBase.Log(3, "Job_RPC: " + E.Message);
 
 								QDNetExceptionManager Ex = new QDNetExceptionManager();
-								Ex.SetError(E.Message.ToString());
+								Ex.SetError(E.Message);
 								InvObject = Ex;
 								Job_RemoteProcedureCall_Terminated(Ex);
 							}
@@ -283,12 +283,12 @@ namespace QDNet
 		}
 		private void Job_RemoteProcedureCall_Terminated(object sender)
 		{
-			OuputObject = (this.InvObject as QDNetRPCClass).ReturnObject;
+			OutputObject = (this.InvObject as QDNetRPCClass).ReturnObject;
 			
 			BinaryFormatter BF = new BinaryFormatter();
 			MemoryStream StrWork = new MemoryStream();
 
-			BF.Serialize(StrWork, OuputObject);
+			BF.Serialize(StrWork, OutputObject);
 			SOutputObject = StrWork.ToArray();
 			
 			Progress++;
