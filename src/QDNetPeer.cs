@@ -191,9 +191,8 @@ namespace QDNet
         private void CollectGarbage() // is run within synch
         {
             ArrayList Kill = new ArrayList();
-            try
+            lock (PeerBase.ActiveJobs)
             {
-                System.Threading.Monitor.Enter(PeerBase.ActiveJobs);
                 foreach (DictionaryEntry DE in PeerBase.ActiveJobs)
                 {
                     Job J = (Job)DE.Value;
@@ -206,11 +205,6 @@ namespace QDNet
                     PeerBase.ActiveJobs.Remove(Key);
                 }
             }
-            finally
-            {
-                System.Threading.Monitor.Exit(PeerBase.ActiveJobs);
-            }
-
         }
 
         /// <summary>
