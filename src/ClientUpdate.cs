@@ -5,7 +5,7 @@ namespace QDNet
     class ClientUpdate : Job
     {
         Job_RemoteProcedureCall Job_GetClientVersion = null;
-        Job_FileTransmission Job_DDL = null;
+        Job_FileTransmission Job_DLL = null;
         Job_RemoteProcedureCall Job_UpdateAndRestartClient = null;
 
         string DstAlias = "";
@@ -38,10 +38,10 @@ namespace QDNet
             if ((Data as string) != Configuration.Version)
             {
                 // copy files
-                Job_DDL = new Job_FileTransmission(PeerBase, true, DstAlias,
+                Job_DLL = new Job_FileTransmission(PeerBase, true, DstAlias,
                     "update\\QDNet.dll", "temp\\QDNet.dll");
-                Job_DDL.FileTransmissionCompleted +=
-                    new D_FileTransmissionCompleted(Job_DDL_FileTransmissionCompleted);
+                Job_DLL.FileTransmissionCompleted +=
+                    new D_FileTransmissionCompleted(Job_DLL_FileTransmissionCompleted);
             }
             else
             {
@@ -50,7 +50,7 @@ namespace QDNet
             }
         }
 
-        private void Job_DDL_FileTransmissionCompleted(string receiver, string localfilename)
+        private void Job_DLL_FileTransmissionCompleted(string receiver, string localfilename)
         {
             // update and restart client
             Job_UpdateAndRestartClient = new Job_RemoteProcedureCall(PeerBase, true,

@@ -6,7 +6,7 @@ namespace QDNet
 {
 	internal sealed class SimpleDeserializationBinder : SerializationBinder 
 	{
-		public override Type BindToType (string assemblerName, string typeName) 
+		public override Type BindToType (string assemblyName, string typeName) 
 		{
 			System.Reflection.Assembly Asm = (System.Reflection.Assembly) RuntimeConfig.ASM[typeName];
 			if (Asm == null) Asm = typeof(object).Assembly; // the runtime's own types
